@@ -1,0 +1,23 @@
+using static TalteLin.Licence;
+
+namespace TalteLin;
+
+public static class Compteur
+{
+  private static string Fichier => Path.Combine(Licence.Dossier, "libere.txt");
+  private static readonly object Verrou = new();
+
+  public static long Total()
+  {
+    try { return File.Exists(Fichier) && long.TryParse(File.ReadAllText(Fichier).Trim(), out var n) ? n : 0; }
+    catch { return 0; }
+  }
+
+  public static void Ajouter(long octets)
+  {
+    if (octets <= 0) return;
+    lock (Verrou)
+      try { Directory.CreateDirectory(Licence.Dossier); File.WriteAllText(Fichier, (Total() + octets).ToString()); }
+      catch { }
+  }
+}

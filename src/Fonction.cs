@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace TalteLin;
+
+public record Fonction(
+  string Panneau,
+  string Titre,
+  string Glyphe,
+  Formule Requise,
+  string? Accroche = null,
+  string[]? Points = null
+);
