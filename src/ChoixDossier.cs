@@ -41,7 +41,7 @@ public static class Surveillance
   private const string NomTache = @"TalteLin\Surveillance";
 
   public static bool Active()
-    => Entretien.Schtasks($"/Query /TN \"{NomTache}\"").Code == 0;
+    => Entretien.Schtasks($"/Query /TN \"{NomTache}\"").code == 0;
 
   public static string? Activer()
   {

@@ -9,7 +9,7 @@ public static class Cmd
 {
   // System32 en chemin complet : un 'powershell' nu serait aussi cherché dans le
   // dossier de TalteLin.
-  public static async Task<(int Code, string Sortie)> Lancer(string exe, string arguments, bool utf8 = false)
+  public static async Task<(int code, string outStd)> Lancer(string exe, string arguments, bool utf8 = false)
   {
     var psi = new ProcessStartInfo(exe, arguments)
     {

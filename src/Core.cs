@@ -9,7 +9,5 @@ public enum Etat { Ok, Attention, Probleme, Info }
 
 public enum Genre { Logiciel, Demarrage, DossierDemarrage, Tache, Politique }
 
-public enum Formule { Gratuit, Essentiel, Complet, Premium }
-
 public enum TypeGain { Nettoyage, Doublons, Raccourcis, Demarrage, Desinstallation, Menaces, MisesAJour, Traces, Recuperation, PointRestauration, TestDisque, Infos, Turbo, Economie, Analyse }
 } // namespace TalteLin

@@ -8,5 +8,5 @@ public record Fonction(
   string Glyphe,
   Formule Requise,
   string? Accroche = null,
-  string[]? Points = null
+  params string[]? Points
 );

@@ -6,6 +6,31 @@ using System.Text;
 
 namespace TalteLin;
 
+/// <summary>Un fichier supprimé retrouvé, avec ce qu'il faut pour le remettre.</summary>
+public class Recuperable : Observable
+{
+    public string Nom { get; set; } = "";
+    public string Chemin { get; set; } = "";
+    public long Taille { get; set; }
+    public DateTime? Date { get; set; }
+    public string Source { get; set; } = "";
+    public string Chances { get; set; } = "";
+    public string CouleurChances { get; set; } = "#3DDC97";
+
+    public string? FichierCorbeille { get; set; }     // le « $R… » de la corbeille
+    public string? InfoCorbeille { get; set; }        // son jumeau « $I… »
+    public string? CheminCopie { get; set; }          // le fichier dans la copie Windows
+    public string? Lecteur { get; set; }              // analyse approfondie : le volume relu
+    public List<(long, long)>? Morceaux { get; set; } // ses clusters (début, nombre)
+    public byte[]? Resident { get; set; }             // ou son contenu, s'il tenait dans la MFT
+
+    private bool selected;
+    public bool Selected { get => selected; set => Set(ref selected, value); }
+
+    public string TailleTexte => CleanItem.Fmt(Taille);
+    public string DateTexte => Date?.ToString("dd/MM/yyyy") ?? "";
+}
+
 /// <summary>
 /// Récupération de fichiers supprimés.
 ///
@@ -122,7 +147,7 @@ public static class Recuperation
             var racineCopie = c["DeviceObject"]?.ToString() + rel;
             if (!Directory.Exists(racineCopie + "\\")) continue;
 
-            var opts = new EnumerationOptions { RecurseSubdirectories = true, MaxRecursionDepth = 8,
+            var opts = new System.IO.EnumerationOptions { RecurseSubdirectories = true, MaxRecursionDepth = 8,
                                                 IgnoreInaccessible = true, AttributesToSkip = FileAttributes.System };
             int n = 0;
             foreach (var f in Directory.EnumerateFiles(racineCopie + "\\", "*", opts))

@@ -190,7 +190,7 @@ public static class Systeme
     {
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         var top = new PriorityQueue<FileInfo, long>();
-        var opt = new EnumerationOptions { RecurseSubdirectories = false, IgnoreInaccessible = true,
+        var opt = new System.IO.EnumerationOptions { RecurseSubdirectories = false, IgnoreInaccessible = true,
             AttributesToSkip = FileAttributes.System | FileAttributes.ReparsePoint };
         var pile = new Stack<DirectoryInfo>(new[] { new DirectoryInfo(home) });
         while (pile.Count > 0)

@@ -35,6 +35,14 @@ public partial class MainWindow : Window
     private List<Trace> traces = new();
     private readonly Dictionary<string, DateTime> dernieresAlertes = new();
     private List<Recuperable> recTous = new();
+    private CancellationTokenSource? recStop, vitStop, doubStop;
+    private bool scanEnCours, accEnCours, quitter;
+    private int ramSaturee, astuce;
+    private ElementDisque? disqueSel;
+    private Materiel? materiel;
+    private System.Windows.Forms.NotifyIcon? icone;
+    private System.Windows.Threading.DispatcherTimer? minuterie;
+    private string? pageBulle, lienMaj;
 
     public MainWindow()
     {
@@ -44,7 +52,7 @@ public partial class MainWindow : Window
 
         licence = Licence.Charger();
         VersionTexte.Text = "TalteLin " + (typeof(MainWindow).Assembly.GetName().Version?.ToString(2)) + " · logiciel français";
-        HelpTel.Text = Liens.TelAffiche;
+        HelpTel.Text = Liens.Telephone;
         HelpHoraires.Text = "Lun – Sam · 9h – 18h";
         PrixEss.Text = "29 € · licence à vie";
         PrixCom.Text = "79 € · licence à vie";
@@ -74,6 +82,9 @@ public partial class MainWindow : Window
         MinWidth = Math.Min(MinWidth, Width);
         MinHeight = Math.Min(MinHeight, Height);
     }
+
+    [DllImport("dwmapi.dll")]
+    private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attribut, ref int valeur, int taille);
 
     private void BarreDeTitreSombre()
     {
@@ -187,7 +198,7 @@ public partial class MainWindow : Window
                 : f.Requise == Formule.Complet
                     ? "Dès la formule Complet : 79 € TTC, paiement unique, licence à vie, avec 1 an d'assistance par téléphone. Aussi inclus dans Premium."
                     : "Formule Premium : 129 € TTC, paiement unique, licence à vie et assistance prioritaire à vie.";
-            LockCommande.Text = "Commande en ligne à toute heure (2 minutes), ou par téléphone au " + Liens.TelAffiche + ", " + Liens.Horaires + ". Tu reçois ta clé par e-mail : elle débloque tout ici, sans rien réinstaller.";
+            LockCommande.Text = "Commande en ligne à toute heure (2 minutes), ou par téléphone au " + Liens.Telephone + ", " + Liens.Horaires + ". Tu reçois ta clé par e-mail : elle débloque tout ici, sans rien réinstaller.";
             PLock.Visibility = System.Windows.Visibility.Visible;
             return;
         }
@@ -256,13 +267,13 @@ public partial class MainWindow : Window
                 (licence.AssistanceAVie ? " · assistance à vie" : licence.AssistanceJusquau != null ? $" · assistance jusqu'au {licence.AssistanceJusquau:dd/MM/yyyy}" : "");
             if (licence.AssistanceActive)
             {
-                LicAssistance.Text = $"Assistance par téléphone, pour ce PC et ton smartphone : {Liens.TelAffiche}, {Liens.Horaires}. Donne ton numéro de licence ({licence.NumeroTexte}) au technicien." +
+                LicAssistance.Text = $"Assistance par téléphone, pour ce PC et ton smartphone : {Liens.Telephone}, {Liens.Horaires}. Donne ton numéro de licence ({licence.NumeroTexte}) au technicien." +
                     (licence.Inclut(Formule.Premium) ? " Ligne prioritaire : tu passes avant les demandes en attente." : "");
             }
             else
                 LicAssistance.Text = licence.AssistanceJusquau is DateTime fin
-                    ? $"Ton assistance téléphonique a pris fin le {fin:dd/MM/yyyy}. Le logiciel et toutes ses fonctions continuent de marcher. Pour la prolonger, appelle le {Liens.TelAffiche}."
-                    : $"Besoin d'un coup de main ? Dépannage à l'unité par téléphone au {Liens.TelAffiche} : pas réglé, pas payé.";
+                    ? $"Ton assistance téléphonique a pris fin le {fin:dd/MM/yyyy}. Le logiciel et toutes ses fonctions continuent de marcher. Pour la prolonger, appelle le {Liens.Telephone}."
+                    : $"Besoin d'un coup de main ? Dépannage à l'unité par téléphone au {Liens.Telephone} : pas réglé, pas payé.";
         }
         LicAssistance.Visibility = string.IsNullOrEmpty(LicAssistance.Text) ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
         LicRetirerBtn.Visibility = gratuit ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
@@ -369,6 +380,10 @@ public partial class MainWindow : Window
     // ----------------------------------------------------------- Démarrage
 
     private List<StartupEntry> startItems = new();
+
+    private const string RunPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    private const string Run32Path = @"Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Run";
+    private const string ApprovedBase = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\";
 
     private void LoadStartup()
     {

@@ -19,6 +19,150 @@ namespace TalteLin;
 
 public partial class MainWindow : Window
 {
+    // ═══════════════════════════════════════════════════════════════
+    //  ANTIVIRUS ET PUBS : Microsoft Defender, logiciels publicitaires, quarantaine
+    // ═══════════════════════════════════════════════════════════════
+    async void ChargerAntivirus()
+    {
+        AvStatus.Text = "Lecture de l'état de Microsoft Defender…";
+        var (etat, menaces) = await Task.Run(() => (Defender.Etat(), Defender.Menaces()));
+        if (!etat.Disponible)
+        {
+            AvEtat.Text = "Microsoft Defender n'est pas présent sur ce PC";
+            AvEtat.Foreground = Orange;
+            AvDetail.Text = "Un autre antivirus le remplace peut-être : la page Sécurité te dit lequel. La recherche de logiciels publicitaires marche quand même.";
+        }
+        else
+        {
+            AvEtat.Text = etat.TempsReel ? "✔ Protection en temps réel activée" : "Protection en temps réel désactivée";
+            AvEtat.Foreground = etat.TempsReel ? Vert : Rouge;
+            AvDetail.Text = $"Définitions des virus : {gv(etat.Definitions)} · dernière analyse rapide : {gv(etat.DerniereRapide)} · dernière analyse complète : {gv(etat.DerniereComplete)}";
+        }
+        AfficherMenaces(menaces);
+        AvStatus.Text = "";
+        await ChargerSuspects();
+        await ChargerQuarantaine();
+    }
+
+    void AvRelancer_Click(object s, RoutedEventArgs e) => ChargerAntivirus();
+
+    void AfficherMenaces(List<Menace> menaces)
+    {
+        MenGrid.ItemsSource = menaces;
+        int actives = menaces.Count(m => m.Active);
+        MenTraiterBtn.IsEnabled = actives > 0;
+        MenStatus.Text = menaces.Count == 0 ? "✔ Microsoft Defender n'a détecté aucune menace."
+            : actives > 0 ? $"⚠ {actives} menace{(actives > 1 ? "s" : "")} pas encore traitée{(actives > 1 ? "s" : "")} : clique sur « Traiter les menaces »."
+            : $"✔ {menaces.Count} menace{(menaces.Count > 1 ? "s" : "")} déjà réglée{(menaces.Count > 1 ? "s" : "")} : rien à faire.";
+        MenStatus.Foreground = actives > 0 ? Rouge : Vert;
+    }
+
+    async Task ChargerSuspects()
+    {
+        SusStatus.Text = "Recherche des logiciels publicitaires et des programmes cachés…";
+        suspects = await Task.Run(AntiPub.Chercher);
+        SusGrid.ItemsSource = suspects;
+        SusStatus.Text = suspects.Count == 0 ? "✔ Aucun logiciel publicitaire, programme caché ni navigateur détourné."
+            : $"{suspects.Count} élément{(suspects.Count > 1 ? "s" : "")} suspect{(suspects.Count > 1 ? "s" : "")}. Décoche ce que tu reconnais, puis mets le reste en quarantaine.";
+    }
+
+    async Task ChargerQuarantaine()
+    {
+        var liste = await Defender.Quarantaine();
+        liste.AddRange(await Task.Run(Quarantaine.Lister));
+        QuarGrid.ItemsSource = liste;
+        QuarStatus.Text = liste.Count == 0 ? "La quarantaine est vide."
+            : $"{liste.Count} élément{(liste.Count > 1 ? "s" : "")} en quarantaine : sélectionne-en un pour le restaurer.";
+    }
+
+    void AvRapide_Click(object s, RoutedEventArgs e) => AnalyserAvecDefender(1, null);
+    void AvComplete_Click(object s, RoutedEventArgs e) => AnalyserAvecDefender(2, null);
+
+    void AvDossier_Click(object s, RoutedEventArgs e)
+    {
+        if (!licence.Inclut(Formule.Complet)) return;
+        var d = new OpenFolderDialog { Title = "Clé USB ou dossier à analyser" };
+        if (d.ShowDialog(this) == true) AnalyserAvecDefender(3, d.FolderName);
+    }
+
+    async void AvStop_Click(object s, RoutedEventArgs e)
+    {
+        AvStatus.Text = "Arrêt de l'analyse…";
+        await Defender.Annuler();
+    }
+
+    async void AnalyserAvecDefender(int type, string? chemin)
+    {
+        if (!licence.Inclut(Formule.Complet) || scanEnCours) return;
+        scanEnCours = true;
+        AvRapideBtn.IsEnabled = AvCompleteBtn.IsEnabled = AvDossierBtn.IsEnabled = false;
+        AvStopBtn.Visibility = Visibility.Visible;
+        AvStatus.Text = type == 1 ? "Analyse rapide en cours par Microsoft Defender… Quelques minutes : tu peux continuer à utiliser ton PC."
+            : type == 2 ? "Analyse complète en cours… Elle peut durer plus d'une heure : tu peux continuer à utiliser ton PC."
+            : $"Analyse de {chemin} en cours…";
+        int code = await Defender.Analyser(type, chemin);
+        scanEnCours = false;
+        AvRapideBtn.IsEnabled = AvCompleteBtn.IsEnabled = AvDossierBtn.IsEnabled = true;
+        AvStopBtn.Visibility = Visibility.Collapsed;
+        if (code == 0 || code == 2) Journal.Ajouter(TypeGain.Analyse, 1);
+        AvStatus.Text = code switch
+        {
+            0 => "✔ Analyse terminée : aucune menace trouvée.",
+            2 => "⚠ Microsoft Defender a trouvé des menaces : traite-les juste en dessous.",
+            -1 => "Microsoft Defender n'est pas disponible sur ce PC.",
+            _ => $"L'analyse n'a pas pu aller au bout (code {code}).",
+        };
+        AfficherMenaces(await Task.Run(Defender.Menaces));
+    }
+
+    async void MenTraiter_Click(object s, RoutedEventArgs e)
+    {
+        if (!licence.Inclut(Formule.Complet)) return;
+        int actives = (MenGrid.ItemsSource as List<Menace>)?.Count(m => m.Active) ?? 0;
+        if (actives == 0) { MenStatus.Text = "Aucune menace à traiter."; return; }
+        MenTraiterBtn.IsEnabled = false;
+        MenStatus.Text = "Traitement des menaces par Microsoft Defender…";
+        await Defender.TraiterActives();
+        var menaces = await Task.Run(Defender.Menaces);
+        int restantes = menaces.Count(m => m.Active);
+        Journal.Ajouter(TypeGain.Menaces, actives - restantes);
+        AfficherMenaces(menaces);
+        await ChargerQuarantaine();
+        if (restantes > 0)
+            MenStatus.Text = $"{restantes} menace{(restantes > 1 ? "s" : "")} n'{(restantes > 1 ? "ont" : "a")} pas pu être traitée{(restantes > 1 ? "s" : "")} : ouvre Sécurité Windows, ou appelle-nous.";
+    }
+
+    async void SusIsoler_Click(object s, RoutedEventArgs e)
+    {
+        if (!licence.Inclut(Formule.Complet)) return;
+        var sel = suspects.Where(x => x.Selected).ToList();
+        if (sel.Count == 0) { SusStatus.Text = "Rien de coché."; return; }
+        if (MessageBox.Show($"Mettre {sel.Count} élément{(sel.Count > 1 ? "s" : "")} en quarantaine ?\n\nIls ne se lanceront plus. Tout se restaure d'un clic depuis la quarantaine, juste en dessous. " +
+            "Les logiciels installés, eux, passent par leur programme de désinstallation officiel.",
+            "Antivirus et pubs", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+        SusIsolerBtn.IsEnabled = false;
+        int isoles = 0, desinstalles = 0;
+        var echecs = new List<string>();
+        foreach (var x in sel)
+        {
+            if (x.Genre == Genre.Logiciel)
+            {
+                if (x.Logiciel != null && Systeme.Desinstaller(x.Logiciel)) desinstalles++;
+                else echecs.Add($"{x.Nom} (désinstallation impossible)");
+                continue;
+            }
+            string? err = await Task.Run(() => Quarantaine.Isoler(x));
+            if (err == null) isoles++; else echecs.Add($"{x.Nom} ({err})");
+        }
+        Journal.Ajouter(TypeGain.Menaces, isoles);
+        await ChargerSuspects();
+        await ChargerQuarantaine();
+        SusIsolerBtn.IsEnabled = true;
+        SusStatus.Text = (isoles > 0 ? $"✔ {isoles} élément{(isoles > 1 ? "s" : "")} en quarantaine. " : "")
+            + (desinstalles > 0 ? $"{desinstalles} désinstallation{(desinstalles > 1 ? "s" : "")} lancée{(desinstalles > 1 ? "s" : "")} : suis ses étapes. " : "")
+            + (echecs.Count > 0 ? "Échec : " + string.Join(", ", echecs.Take(3)) + "." : "");
+    }
+
     async void QuarRestaurer_Click(object s, RoutedEventArgs e)
     {
         if (QuarGrid.SelectedItem is not ElementQuarantaine q) { QuarStatus.Text = "Sélectionne d'abord une ligne."; return; }

@@ -17,6 +17,26 @@ using Microsoft.Win32;
 
 namespace TalteLin;
 
+/// <summary>Une carte de « Ma config » : un composant, expliqué simplement, avec ses lignes de détail</summary>
+public class CarteInfo
+{
+    public string Titre { get; set; } = "";
+    public string Glyphe { get; set; } = "";
+    public string Resume { get; set; } = "";
+    public string Explication { get; set; } = "";
+    public string Verdict { get; set; } = "";
+    public string Couleur { get; set; } = "#3DDC97";
+    public List<LigneInfo> Lignes { get; } = new();
+
+    /// <summary>Ajoute une ligne, sauf si Windows n'a rien donné : une ligne vide n'apprend rien</summary>
+    public void Ajouter(string nom, string? valeur)
+    {
+        if (!string.IsNullOrEmpty(valeur)) Lignes.Add(new LigneInfo(nom, valeur));
+    }
+}
+
+public record LigneInfo(string Nom, string Valeur);
+
 // ===== Les vraies caracteristiques de l'ordinateur, pour l'ordinateur du proprietaire =====
 // Les filtres : les faux materiels (VPN, cartes virtuelles...) ne doivent
 // jamais etre confondus avec le vrai ordinateur.
@@ -51,7 +71,7 @@ public static class InfosPC
             cartes.Add(c);
         }
 
-        int charges = Memoire.Etat().Charge;
+        int charges = Memoire.Etat().PctOccupe;
         double ramo = m.RamTotale / 1073741824.0;
         var ram = new CarteInfo { Titre = "Mémoire vive (RAM)", Glyphe = "\uE964", Resume = m.RamTotale > 0 ? Go(m.RamTotale) + (m.RamType != "" ? " " + m.RamType : "") : "?",
             Explication = "Le plan de travail du PC : il y pose tout ce qui est ouvert. Plus il est grand, plus tu peux ouvrir d'onglets et de logiciels sans ralentir. Elle se vide à chaque arrêt." };
@@ -65,18 +85,18 @@ public static class InfosPC
 
         foreach (var d in m.Disques)
         {
-            bool hdd = d.Type.Contains("HDD");
-            var disque = new CarteInfo { Titre = d.EstPrincipal ? "Disque principal (Windows)" : "Autre disque", Glyphe = "\uEDA2",
-                Resume = d.Type + " · " + Go(d.Taille),
+            bool hdd = d.techno.Contains("HDD");
+            var disque = new CarteInfo { Titre = d.estWindows ? "Disque principal (Windows)" : "Autre disque", Glyphe = "\uEDA2",
+                Resume = d.techno + " · " + Go(d.taille),
                 Explication = hdd ? "Un disque dur classique a un plateau qui tourne et une tête qui lit, comme un tourne-disque. Un SSD n'a aucune pièce mobile : il est 5 à 50 fois plus rapide."
                                   : "Un SSD garde tes fichiers dans des puces, sans pièce mobile. C'est ce qui rend un PC rapide au démarrage et à l'ouverture des logiciels." };
-            disque.Ajouter("Modèle", d.Modele);
-            disque.Ajouter("Température", d.Temp > 0 ? $"{d.Temp} °C" : "");
-            disque.Ajouter("Usure", d.Usure >= 0 ? $"{d.Usure} %" : "");
-            disque.Ajouter("Heures d'utilisation", d.Heures > 0 ? $"{d.Heures:N0} h" : "");
-            disque.Ajouter("Santé selon Windows", d.Sante == 0 ? "Bonne" : d.Sante == 1 ? "À surveiller" : d.Sante == 2 ? "Mauvaise" : "");
-            if (d.Sante == 2) { disque.Verdict = "Disque en mauvaise santé : sauvegarde tes fichiers"; disque.Couleur = Rouge; }
-            else if (hdd && d.EstPrincipal) { disque.Verdict = "Le passage à un SSD rendrait ton PC beaucoup plus rapide"; disque.Couleur = Orange; }
+            disque.Ajouter("Modèle", d.nom);
+            disque.Ajouter("Température", d.temp > 0 ? $"{d.temp} °C" : "");
+            disque.Ajouter("Usure", d.usure >= 0 ? $"{d.usure} %" : "");
+            disque.Ajouter("Heures d'utilisation", d.heures > 0 ? $"{d.heures:N0} h" : "");
+            disque.Ajouter("Santé selon Windows", d.sante == 0 ? "Bonne" : d.sante == 1 ? "À surveiller" : d.sante == 2 ? "Mauvaise" : "");
+            if (d.sante == 2) { disque.Verdict = "Disque en mauvaise santé : sauvegarde tes fichiers"; disque.Couleur = Rouge; }
+            else if (hdd && d.estWindows) { disque.Verdict = "Le passage à un SSD rendrait ton PC beaucoup plus rapide"; disque.Couleur = Orange; }
             else { disque.Verdict = hdd ? "Parfait pour stocker photos et vidéos" : "Rapide"; disque.Couleur = Vert; }
             cartes.Add(disque);
         }

@@ -14,7 +14,7 @@ namespace TalteLin;
 
 public class Materiel
 {
-    public List<(string marque, string type, long taille, int smart, int rot, int tr, long life, (long power, bool tcg))> Disques = new();
+    public List<(string nom, string techno, long taille, int sante, int temp, int usure, long heures, long erreurs, bool estWindows)> Disques = new();
     public bool PanneAnnoncee = false;
     public long RamTotale, RamLibre;
     public int Barrettes, Emplacements;

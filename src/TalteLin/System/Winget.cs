@@ -28,7 +28,7 @@ public static class Winget
         (int, string) resultat;
         try
         {
-            resultat = await Cmd.Lancer("winget", $"upgrade {Communs}", longTimeout: true);
+            resultat = await Cmd.Lancer("winget", $"upgrade {Communs}");
         }
         catch { return null; }
         return Analyser(resultat.Item2);
@@ -44,8 +44,7 @@ public static class Winget
         try
         {
             var (code, _) = await Cmd.Lancer("winget",
-                $"upgrade --id \"{id}\" --exact --silent --accept-package-agreements {Communs}",
-                longTimeout: true);
+                $"upgrade --id \"{id}\" --exact --silent --accept-package-agreements {Communs}");
             return code;
         }
         catch { return -1; }
