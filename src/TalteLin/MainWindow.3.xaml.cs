@@ -68,7 +68,7 @@ public partial class MainWindow : Window
         {
             LoadStartup(); LoadProcs();
             Entretien.MettreAJourCopie();
-            AllerA("PAccueil");
+            if (Nav.SelectedItem == null) AllerA("PAccueil");
             VerifierVersionAuto();
         };
     }
