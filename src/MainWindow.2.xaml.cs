@@ -332,6 +332,7 @@ public partial class MainWindow : Window
     private void AfficherRecup()
     {
         string f = RecFiltre.Text.Trim();
+        RecGrid.ItemsSource = null;
         RecGrid.ItemsSource = f.Length == 0 ? recTous
             : recTous.Where(r => r.Nom.Contains(f, StringComparison.CurrentCultureIgnoreCase)).ToList();
     }

@@ -55,7 +55,7 @@ public static class Defender
     public static async Task<int> Analyser(int type, string? chemin = null)
     {
         if (!File.Exists(Exe)) return -1;
-        string arg = type == 3 ? "-Scan -ScanType 3 -File \"" + chemin + "\"" : $"-Scan -ScanType {type}";
+        string arg = type == 3 ? "-Scan -ScanType 3 -File \"" + (chemin!.EndsWith('\\') ? chemin + "\\" : chemin) + "\"" : $"-Scan -ScanType {type}";
         try { return (await Cmd.Lancer(Exe, arg)).code; } catch { return -2; }
     }
 
