@@ -94,7 +94,7 @@ public static class Surveillance
   public static string? Desactiver()
   {
     var (code, sortie) = Entretien.Schtasks($"/Delete /TN \"{NomTache}\" /F");
-    if (!Entretien.Active())
+    if (code == 0 && !Entretien.Active())
       try { File.Delete(Entretien.ExeInstalle); Directory.Delete(Path.GetDirectoryName(Entretien.ExeInstalle)!); }
       catch { }
     return code == 0 ? null : sortie;

@@ -17,7 +17,11 @@ public static class Compteur
   {
     if (octets <= 0) return;
     lock (Verrou)
-      try { Directory.CreateDirectory(Licence.Dossier); File.WriteAllText(Fichier, (Total() + octets).ToString()); }
+      try
+      {
+        if (File.Exists(Fichier)) File.OpenRead(Fichier).Dispose();   // illisible pour l'instant : on n'écrase pas le total
+        Directory.CreateDirectory(Licence.Dossier); File.WriteAllText(Fichier, (Total() + octets).ToString());
+      }
       catch { }
   }
 }

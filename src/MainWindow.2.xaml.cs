@@ -42,7 +42,7 @@ public partial class MainWindow : Window
     }
 
     // ----- Page Mode Économie -----
-    private async void ChargerEco()
+    private async Task ChargerEco()
     {
         var (bat, secteur, pct, minutes) = Economie.Alimentation();
         EcoPourcent.Text = bat && pct >= 0 ? $"{pct} %" : "–";
@@ -76,7 +76,7 @@ public partial class MainWindow : Window
         string msg = actif ? await Economie.Desactiver() : await Economie.Activer(plan, eco, lumi);
         if (!actif) Journal.Ajouter(TypeGain.Economie, 1, 0);
         EcoBtn.IsEnabled = true;
-        ChargerEco();
+        await ChargerEco();
         await Task.Delay(300);
         EcoStatus.Text = msg;
     }

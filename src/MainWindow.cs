@@ -39,12 +39,12 @@ public partial class MainWindow
         {
             try
             {
-                if (!item.Enabled) off++;
                 using var k = item.Hive.CreateSubKey(item.ApprovedKey);
                 byte[] b = new byte[12];
                 b[0] = (byte)(item.Enabled ? 0x02 : 0x03);   // 02 = actif, 03 = désactivé
                 if (!item.Enabled) BitConverter.GetBytes(DateTime.UtcNow.ToFileTimeUtc()).CopyTo(b, 4);
                 k.SetValue(item.ApprovedName, b, RegistryValueKind.Binary);
+                if (!item.Enabled) off++;
                 n++;
             }
             catch (Exception ex) { MessageBox.Show($"Impossible de modifier « {item.Name} » : {ex.Message}"); }
@@ -62,6 +62,7 @@ public partial class MainWindow
         {
             try { return new { p.ProcessName, Mem = p.WorkingSet64 / 1048576, Title = p.MainWindowTitle }; }
             catch { return null; }
+            finally { p.Dispose(); }
         }).Where(r => r != null)
           .GroupBy(r => r.ProcessName)
           .Select(g => new ProcRow
@@ -84,8 +85,10 @@ public partial class MainWindow
         string pname = i > 0 ? r.Name.Substring(0, i) : r.Name;
         if (Protected.Contains(pname, StringComparer.OrdinalIgnoreCase)) { MessageBox.Show("Programme système : protégé."); return; }
         if (MessageBox.Show($"Fermer « {pname} » ?\nLes données non enregistrées seront perdues.", "Confirmer", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-        foreach (var p in Process.GetProcessesByName(pname)) { try { p.Kill(); } catch { } }
+        int refus = 0;
+        foreach (var p in Process.GetProcessesByName(pname)) using (p) { try { p.Kill(); } catch { refus++; } }
         LoadProcs();
+        if (refus > 0) ProcStatus.Text = $"« {pname} » n'a pas pu être fermé : Windows a refusé (il appartient au système ou à un autre utilisateur).";
     }
 
     // === Verification : resultats =========================================

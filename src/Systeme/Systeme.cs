@@ -331,8 +331,9 @@ public static class Systeme
                                        : "Windows ne s'est pas mis à jour depuis longtemps : des failles connues restent ouvertes.",
                 Action = et == Etat.Ok ? null : "Ouvrir Windows Update", Cible = "ms-settings:windowsupdate" });
         }
-        if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired") != null
-            || Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending") != null)
+        using (var requis = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired"))
+        using (var attente = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending"))
+        if (requis != null || attente != null)
             vers.Add(new Verif { Section = "Mises à jour de Windows", Etat = Etat.Attention,
                 Titre = "Redémarrage nécessaire",
                 Detail = "Des mises à jour attendent un redémarrage pour être installées. « Arrêter » ne suffit pas : choisis « Redémarrer »." });
@@ -382,7 +383,7 @@ public static class Systeme
     public static async Task<int> AnalyseRapide()
     {
         if (!File.Exists(MpCmdRun)) return -1;
-        var p = Process.Start(new ProcessStartInfo(MpCmdRun, "-Scan -ScanType 1")
+        using var p = Process.Start(new ProcessStartInfo(MpCmdRun, "-Scan -ScanType 1")
         { UseShellExecute = false, CreateNoWindow = true });
         await p.WaitForExitAsync();
         return p.ExitCode;

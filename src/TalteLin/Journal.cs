@@ -29,6 +29,7 @@ public static class Journal
         {
             try
             {
+                if (File.Exists(Fichier)) File.OpenRead(Fichier).Dispose();   // illisible pour l'instant : on n'écrase pas l'historique
                 var liste = Lire();
                 liste.Add(new Gain { Date = DateTime.Now, Type = type, Nombre = nombre, Octets = octets });
                 if (liste.Count > 2000) liste = liste.Skip(liste.Count - 2000).ToList();   // on garde les 2000 derniers

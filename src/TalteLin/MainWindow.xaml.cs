@@ -412,7 +412,7 @@ public partial class MainWindow : Window
             (deplaces.Count < sel.Count ? $" {sel.Count - deplaces.Count} fichier(s) ouvert(s) dans un programme n'ont pas pu être déplacés." : "");
     }
 
-    async void ChargerRaccourcis()
+    async Task ChargerRaccourcis()
     {
         RacStatus.Text = "Recherche…";
         raccourcis = await Task.Run(Raccourcis.Chercher);
@@ -431,7 +431,7 @@ public partial class MainWindow : Window
         if (sel.Count == 0) { RacStatus.Text = "Rien de sélectionné."; return; }
         var n = await Task.Run(() => sel.Count(r => Nettoyage.VersCorbeille(r.Chemin)));
         Journal.Ajouter(TypeGain.Raccourcis, n, 0);
-        ChargerRaccourcis();
+        await ChargerRaccourcis();
         RacStatus.Text = $"✔ {n} raccourci{(n > 1 ? "s" : "")} à la corbeille.";
     }
 

@@ -54,7 +54,7 @@ public static class Entretien
     {
         try
         {
-            var p = Process.Start(new ProcessStartInfo("schtasks.exe", args)
+            using var p = Process.Start(new ProcessStartInfo("schtasks.exe", args)
             {
                 UseShellExecute = false, CreateNoWindow = true,
                 RedirectStandardOutput = true, RedirectStandardError = true,
@@ -153,8 +153,9 @@ public static class Entretien
     {
         var (code, sortie) = Schtasks($"/Delete /TN \"{NomTache}\" /F");
         // Plus de surveillance, plus d'entretien : on retire la copie autonome avec. Tant que la
-        // surveillance tourne on la garde (elle a besoin de l'exe dans un endroit stable).
-        if (!Surveillance.Active())
+        // surveillance tourne, ou si la tâche n'a pas pu être retirée, on la garde (elles ont besoin
+        // de l'exe dans un endroit stable).
+        if (code == 0 && !Surveillance.Active())
         {
             try { File.Delete(ExeInstalle); Directory.Delete(Path.GetDirectoryName(ExeInstalle)!); } catch { }
         }

@@ -69,6 +69,7 @@ public static class Quarantaine
             {
                 // On tue d'abord ce qui tourne depuis le fichier, sinon le renommage échoue (fichier verrouillé).
                 foreach (var p in Process.GetProcesses())
+                using (p)
                 {
                     try { if (string.Equals(p.MainModule?.FileName, s.Fichier, StringComparison.OrdinalIgnoreCase))
                           { p.Kill(); p.WaitForExit(3000); } } catch { }

@@ -80,7 +80,15 @@ public static class Economie
         string pasPu = rates.Count > 0 ? " Pas pu régler : " + string.Join(", ", rates) + "." : "";
         if (faits.Count == 0) return "Rien n'a changé." + (rates.Count > 0 ? pasPu : " Coche au moins une option.");
         try { Directory.CreateDirectory(Licence.Dossier); File.WriteAllText(Fichier, JsonSerializer.Serialize(etat)); }
-        catch { }
+        catch (Exception ex)
+        {
+            // Sans economie.json, le mode ne pourrait plus être désactivé : on remet tout de suite comme avant.
+            if (etat.SeuilAvant is int seuil && (await Powercfg($"/setdcvalueindex SCHEME_CURRENT {Seuil} {seuil}")).Code == 0)
+                await Powercfg("/setactive SCHEME_CURRENT");
+            if (etat.PlanAvant != null) await Powercfg($"/setactive {etat.PlanAvant}");
+            if (etat.LuminositeAvant is int lum) await Task.Run(() => Regler(lum));
+            return "Mode Économie pas activé : impossible de noter ce qu'il change (" + ex.Message + "). Tout est revenu comme avant.";
+        }
         return $"{(rates.Count == 0 ? "✔ " : "")}Mode Économie activé : {string.Join(", ", faits)}." + pasPu;
     }
 

@@ -82,7 +82,13 @@ public static class Turbo
             return "Rien n'a changé." + (rates.Count > 0 ? pasPu : " Coche au moins un service ou le mode Performances élevées.");
 
         try { Directory.CreateDirectory(Licence.Dossier); File.WriteAllText(Fichier, JsonSerializer.Serialize(etat)); }
-        catch { }
+        catch (Exception ex)
+        {
+            // Sans turbo.json, le Turbo ne pourrait plus être désactivé : on remet tout de suite comme avant.
+            foreach (var nom in etat.Services) Piloter(nom, "StartService");
+            if (etat.PlanAvant != null) Powercfg($"/setactive {etat.PlanAvant}");
+            return "Turbo pas activé : impossible de noter ce qu'il change (" + ex.Message + "). Tout est revenu comme avant.";
+        }
         int n = etat.Services.Count;
         return $"{(rates.Count == 0 ? "✔ " : "")}Turbo activé : {n} service{(n > 1 ? "s" : "")} en pause"
             + (etat.PlanAvant != null ? ", mode Performances élevées." : ".") + pasPu;
