@@ -33,7 +33,7 @@ public static class Doublons
     public static List<(string Nom, string Chemin)> DossiersPersonnels()
     {
         var perso = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        return new List<(string, string)>
+        return new List<(string Nom, string Chemin)>
         {
             ("Bureau", Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)),
             ("Documents", Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)),
@@ -41,7 +41,7 @@ public static class Doublons
             ("Musique", Environment.GetFolderPath(Environment.SpecialFolder.MyMusic)),
             ("Vidéos", Environment.GetFolderPath(Environment.SpecialFolder.MyVideos)),
             ("Téléchargements", Path.Combine(perso, "Downloads")),
-        }.Where(d => !string.IsNullOrEmpty(d.Item2) && Directory.Exists(d.Item2)).ToList();
+        }.Where(d => !string.IsNullOrEmpty(d.Chemin) && Directory.Exists(d.Chemin)).ToList();
     }
 
     /// <summary>
@@ -119,18 +119,18 @@ public static class Doublons
 
         // La plus grosse récupération d'abord
         var lignes = new List<Doublon>();
-        int g0 = 0;
+        int numero = 0;
         foreach (var g in doublons.OrderByDescending(g => g[0].Length * (g.Count - 1)))
         {
-            g0++;
+            numero++;
             var ordre = g.OrderBy(f => f.LastWriteTime).ToList();   // l'original = le plus ancien
             var intitule = $"{ordre[0].Name} · {ordre.Count} copies de {CleanItem.Fmt(ordre[0].Length)}";
             for (int i = 0; i < ordre.Count; i++)
             {
                 lignes.Add(new Doublon
                 {
-                    Groupe = g0,
-                    GroupeTexte = $"{g0:000}. {intitule}",
+                    Groupe = numero,
+                    GroupeTexte = $"{numero:000}. {intitule}",
                     Nom = ordre[i].Name,
                     Chemin = ordre[i].FullName,
                     Taille = ordre[i].Length,

@@ -100,9 +100,9 @@ public static class Extensions
                                 || update.Contains("edge.microsoft.com/extensionwebstorebase");
                 var perms = Chaines(manifeste["permissions"]).Concat(Chaines(manifeste["host_permissions"]))
                     .Concat((manifeste["content_scripts"] as JsonArray ?? []).SelectMany(c => Chaines(c?["matches"])));
-                var reg = manifeste["chrome_settings_overrides"];
-                bool moteur = reg?["search_provider"] != null;
-                bool accueil = reg?["homepage"] != null || reg?["startup_pages"] != null || manifeste["chrome_url_overrides"]?["newtab"] != null;
+                var imposes = manifeste["chrome_settings_overrides"];
+                bool moteur = imposes?["search_provider"] != null;
+                bool accueil = imposes?["homepage"] != null || imposes?["startup_pages"] != null || manifeste["chrome_url_overrides"]?["newtab"] != null;
 
                 liste.Add(Juger(new ExtensionNav
                 {

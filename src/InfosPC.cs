@@ -151,7 +151,7 @@ public static class InfosPC
                 Explication = "Une batterie s'use un peu à chaque cycle de charge. Après 300 à 500 cycles, elle garde souvent 80 % de sa capacité d'origine : c'est normal." };
             pile.Ajouter("Usure", m.UsureBatterie is int u ? $"{u} % de capacité perdue" : "");
             pile.Ajouter("Cycles de charge", cyc > 0 ? cyc.ToString() : "");
-            long @bstat = Systeme.N(bat["BatteryStatus"]); pile.Ajouter("Branchée sur secteur", (@bstat == 2 || (@bstat >= 6 && @bstat <= 9)) ? "Oui" : "Non");
+            long statut = Systeme.N(bat["BatteryStatus"]); pile.Ajouter("Branchée sur secteur", (statut == 2 || (statut >= 6 && statut <= 9)) ? "Oui" : "Non");
             pile.Verdict = m.UsureBatterie is int us ? (us < 20 ? "En bonne santé" : us < 40 ? "Usure normale avec l'âge" : "Très usée : un remplacement redonnera de l'autonomie") : "";
             pile.Couleur = m.UsureBatterie is int u2 ? (u2 < 20 ? Vert : u2 < 40 ? Orange : Rouge) : Vert;
             cartes.Add(pile);

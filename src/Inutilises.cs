@@ -9,7 +9,7 @@ public class LogicielOublie
     public Logiciel Logiciel { get; set; } = null!;
     public string Nom => Logiciel.Nom;
     public DateTime? Derniere { get; set; }
-    public string Quand => MainWindow.gv(Derniere);
+    public string Quand => MainWindow.DateOuJamais(Derniere);
 }
 
 /// <summary>

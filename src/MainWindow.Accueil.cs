@@ -173,10 +173,10 @@ public partial class MainWindow : Window
             Couleur = b.sec <= 30 ? "#3DDC97" : b.sec <= 60 ? "#E3B341" : "#FF6B6B",
             Info = $"Démarrage du {b.d:dd/MM/yyyy à HH:mm} : {b.sec} secondes"
         }).ToList();
-        int meilleur = boots.Min(b => b.sec), demier = boots[^1].sec;
-        GainBootTexte.Text = $"Le plus rapide : {meilleur} s · le dernier : {demier} s. "
-            + (demier > 60 ? "C'est long : retire des programmes du démarrage pour gagner de précieuses secondes."
-              : demier > 30 ? "Correct. Moins de programmes au démarrage, c'est encore plus rapide."
+        int meilleur = boots.Min(b => b.sec), dernier = boots[^1].sec;
+        GainBootTexte.Text = $"Le plus rapide : {meilleur} s · le dernier : {dernier} s. "
+            + (dernier > 60 ? "C'est long : retire des programmes du démarrage pour gagner de précieuses secondes."
+              : dernier > 30 ? "Correct. Moins de programmes au démarrage, c'est encore plus rapide."
               : "Rapide, bravo !");
     }
 

@@ -9,7 +9,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using WF = System.Windows.Forms;
-using DIC = System.Drawing;
 
 namespace TalteLin;
 
@@ -89,7 +88,7 @@ public partial class MainWindow : Window
             icone = new WF.NotifyIcon { Text = "TalteLin", Visible = true };
             var flux = Application.GetResourceStream(
                 new Uri("pack://application:,,,/TalteLin;component/Ressources/TalteLin.ico"))?.Stream;
-            if (flux != null) using (flux) icone.Icon = new DIC.Icon(flux, WF.SystemInformation.SmallIconSize);
+            if (flux != null) using (flux) icone.Icon = new System.Drawing.Icon(flux, WF.SystemInformation.SmallIconSize);
 
             var menu = new WF.ContextMenuStrip();
             menu.Items.Add("Ouvrir TalteLin", null, (_, _) => Montrer());
@@ -180,7 +179,7 @@ public partial class MainWindow : Window
             }
             if (reglages.AlerteRam)
             {
-                int ram = Memoire.Etat().Item1;                 // % utilisé de la RAM
+                int ram = Memoire.Etat().PctOccupe;             // % utilisé de la RAM
                 ramSaturee = ram >= 90 ? ramSaturee + 1 : 0;     // deux passages de suite (≈ 10 minutes)
                 if (ramSaturee >= 2)
                     Alerter("ram", "La mémoire vive (RAM) est saturée",

@@ -36,7 +36,7 @@ public partial class MainWindow : Window
         {
             AvEtat.Text = etat.TempsReel ? "✔ Protection en temps réel activée" : "Protection en temps réel désactivée";
             AvEtat.Foreground = etat.TempsReel ? Vert : Rouge;
-            AvDetail.Text = $"Définitions des virus : {gv(etat.Definitions)} · dernière analyse rapide : {gv(etat.DerniereRapide)} · dernière analyse complète : {gv(etat.DerniereComplete)}";
+            AvDetail.Text = $"Définitions des virus : {DateOuJamais(etat.Definitions)} · dernière analyse rapide : {DateOuJamais(etat.DerniereRapide)} · dernière analyse complète : {DateOuJamais(etat.DerniereComplete)}";
         }
         AfficherMenaces(menaces);
         AvStatus.Text = "";
@@ -314,7 +314,7 @@ public partial class MainWindow : Window
     // ═══════════════════════════════════════════════════════════════
     void PreparerDoublons()
     {
-        DoubDossiers.ItemsSource = Doublons.DossiersPersonnels().Select(d => new ChoixDossier { Nom = d.Item1, Chemin = d.Item2 }).ToList();
+        DoubDossiers.ItemsSource = Doublons.DossiersPersonnels().Select(d => new ChoixDossier { Nom = d.Nom, Chemin = d.Chemin }).ToList();
         DoubTaille.SelectedIndex = 1;
         DoubStatus.Text = "Choisis les dossiers, puis clique sur Analyser.";
     }

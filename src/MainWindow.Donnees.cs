@@ -191,14 +191,14 @@ public partial class MainWindow : Window
     private static readonly string[] NomsJours = { "dimanche", "lundi", "mardi", "mercredi", "jeudi", "vendredi", "samedi" };
 
     /// <summary>Une date, ou « jamais » pour une date vide ou antérieure à 2001.</summary>
-    internal static string gv(DateTime? d) =>
+    internal static string DateOuJamais(DateTime? d) =>
         d is { } date && date.Year > 2000 ? date.ToString("dd/MM/yyyy") : "jamais";
 
     /// <summary>
     /// Rang d'un fichier retrouvé selon ses chances de réussite : 0 pour la
     /// corbeille et les copies de Windows, puis 1, 2 et 3 du meilleur au moins bon.
     /// </summary>
-    internal static int gz(Recuperable r) =>
+    internal static int RangChances(Recuperable r) =>
         r.Source == "Corbeille" || r.Source.StartsWith("Copie") ? 0 :
         r.Chances == "Excellentes" || r.Chances == "Bonnes" ? 1 :
         r.Chances.StartsWith("Possibles") ? 2 : 3;
@@ -269,13 +269,13 @@ public partial class MainWindow : Window
             MessageBox.Show("L'analyse s'est arrêtée : " + ex.Message, "Récupération");
         }
 
-        recTous = trouves.OrderBy(gz).ThenByDescending(r => r.Date).ToList();
+        recTous = trouves.OrderBy(RangChances).ThenByDescending(r => r.Date).ToList();
         RecBtn.IsEnabled = true;
         RecStop.Visibility = Visibility.Collapsed;
         RecBarre.Visibility = Visibility.Collapsed;
         AfficherRecup();
 
-        int bonnes = recTous.Count(r => gz(r) <= 1);
+        int bonnes = recTous.Count(r => RangChances(r) <= 1);
         int n = recTous.Count;
         RecStatus.Text = tok.IsCancellationRequested
             ? $"Recherche arrêtée : {n} fichier(s) trouvé(s)."

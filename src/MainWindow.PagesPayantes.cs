@@ -111,9 +111,9 @@ public partial class MainWindow : Window
                 "Broyeur de fichiers", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
         BroyBtn.IsEnabled = false; BroyStatus.Text = "Destruction en cours…";
         var liste = aBroyer.ToList();
-        var resultats = await Task.Run(() => liste.Select(c => (c, Broyeur.Detruire(c))).ToList());
-        foreach (var r in resultats.Where(r => r.Item2.echecs == 0)) aBroyer.Remove(r.c);
-        int ok = resultats.Sum(r => r.Item2.supprimes), rate = resultats.Sum(r => r.Item2.echecs);
+        var resultats = await Task.Run(() => liste.Select(c => (c, bilan: Broyeur.Detruire(c))).ToList());
+        foreach (var r in resultats.Where(r => r.bilan.echecs == 0)) aBroyer.Remove(r.c);
+        int ok = resultats.Sum(r => r.bilan.supprimes), rate = resultats.Sum(r => r.bilan.echecs);
         BroyBtn.IsEnabled = true;
         BroyStatus.Text = $"✔ {ok} fichier{(ok > 1 ? "s" : "")} détruit{(ok > 1 ? "s" : "")}." +
                           (rate > 0 ? $" {rate} n'ont pas pu l'être : ils sont sans doute ouverts dans un programme." : "");

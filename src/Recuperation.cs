@@ -140,8 +140,8 @@ public static class Recuperation
         foreach (var c in Systeme.Wmi("root\\cimv2", "SELECT DeviceObject, InstallDate, VolumeName FROM Win32_ShadowCopy"))
         {
             if (!volumes.TryGetValue(c["VolumeName"]?.ToString() ?? "", out var volume) || volume != racine) continue;
-            DateTime? daty = null;
-            try { daty = System.Management.ManagementDateTimeConverter.ToDateTime(c["InstallDate"]?.ToString()); }
+            DateTime? dateCopie = null;
+            try { dateCopie = System.Management.ManagementDateTimeConverter.ToDateTime(c["InstallDate"]?.ToString()); }
             catch { }
 
             var racineCopie = c["DeviceObject"]?.ToString() + rel;
@@ -167,7 +167,7 @@ public static class Recuperation
                         Chemin = chemin,
                         Taille = fi.Length,
                         Date = fi.LastWriteTime,
-                        Source = daty != null ? $"Copie Windows du {daty:dd/MM/yyyy}" : "Copie Windows",
+                        Source = dateCopie != null ? $"Copie Windows du {dateCopie:dd/MM/yyyy}" : "Copie Windows",
                         Chances = "Certaines",
                         CheminCopie = f,
                     };
@@ -209,7 +209,7 @@ public static class Recuperation
         byte[]? bitmap = ntfs.Bitmap();
 
         var res = new List<Recuperable>();
-        foreach (var (parent, nom, taille, modif, morceaux, residentd) in trouves)
+        foreach (var (parent, nom, taille, modif, morceaux, resident) in trouves)
         {
             var chemin = Chemin(lecteur, parent, nom, dossiers);
             if (Exclus.Any(x => chemin.Contains(x, StringComparison.OrdinalIgnoreCase))) continue;
@@ -218,11 +218,11 @@ public static class Recuperation
             {
                 Nom = nom, Chemin = chemin, Taille = taille, Date = modif,
                 Source = "Analyse approfondie", Lecteur = lecteur,
-                Morceaux = morceaux, Resident = residentd,
+                Morceaux = morceaux, Resident = resident,
             };
 
             // Tout tenait dans la MFT (fichier minuscule) : données lues dans l'enregistrement.
-            if (residentd != null) { r.Chances = "Excellentes"; r.CouleurChances = "#3DDC97"; res.Add(r); continue; }
+            if (resident != null) { r.Chances = "Excellentes"; r.CouleurChances = "#3DDC97"; res.Add(r); continue; }
 
             long total = 0, ecrases = 0;
             foreach (var (lcn, len) in morceaux!)

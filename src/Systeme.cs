@@ -601,17 +601,16 @@ public static class Systeme
     public static List<Verif> Conseils(Materiel m, int demarrageActifs)
     {
         var vers = new List<Verif>();
-        string SiteConseil = Liens.Aide;
 
         // Disque de Windows
-        var hdd = m.Disques.FirstOrDefault(d => d.estWindows);
-        if (hdd.nom != null && hdd.techno.StartsWith("Disque dur"))
+        var disqueWindows = m.Disques.FirstOrDefault(d => d.estWindows);
+        if (disqueWindows.nom != null && disqueWindows.techno.StartsWith("Disque dur"))
             vers.Add(new Verif { Section = "Le plus utile pour ton PC", Etat = Etat.Attention,
                 Titre = "Remplace le disque dur par un SSD",
                 Detail = "Windows est installé sur un disque dur mécanique. Avec un SSD, le PC démarre et ouvre les programmes 3 à 5 fois plus vite : c'est l'amélioration la plus rentable sur un PC lent. Un SSD de 500 Go suffit pour la plupart des usages, et tes fichiers peuvent être transférés.",
-                Action = "Demander conseil", Cible = SiteConseil });
-        else if (hdd.nom != null)
-            vers.Add(new Verif { Section = "Déjà bien", Etat = Etat.Ok, Titre = "Windows est sur un " + hdd.techno,
+                Action = "Demander conseil", Cible = Liens.Aide });
+        else if (disqueWindows.nom != null)
+            vers.Add(new Verif { Section = "Déjà bien", Etat = Etat.Ok, Titre = "Windows est sur un " + disqueWindows.techno,
                 Detail = "Rien à changer de ce côté : c'est déjà le plus rapide." });
 
         // Mémoire
@@ -626,12 +625,12 @@ public static class Systeme
                 vers.Add(new Verif { Section = "Le plus utile pour ton PC", Etat = Etat.Attention,
                     Titre = $"Passe à 8 Go de mémoire, idéalement 16 Go (actuellement {go} Go)",
                     Detail = $"Avec {go} Go, Windows 11 et quelques onglets suffisent à saturer la mémoire : le PC rame dès qu'on fait deux choses à la fois." + detail + " Sur certains portables, la mémoire est soudée : vérifie avec nous avant d'acheter.",
-                    Action = "Demander conseil", Cible = SiteConseil });
+                    Action = "Demander conseil", Cible = Liens.Aide });
             else if (go < 16)
                 vers.Add(new Verif { Section = "À envisager", Etat = Etat.Info,
                     Titre = $"16 Go de mémoire pour plus de confort (actuellement {go} Go)",
                     Detail = $"{go} Go suffisent pour un usage courant. Si tu gardes beaucoup d'onglets ouverts ou fais de la retouche photo, 16 Go rendent le PC plus fluide." + detail,
-                    Action = "Demander conseil", Cible = SiteConseil });
+                    Action = "Demander conseil", Cible = Liens.Aide });
             else
                 vers.Add(new Verif { Section = "Déjà bien", Etat = Etat.Ok, Titre = $"{go} Go de mémoire", Detail = "Largement suffisant pour un usage courant." });
         }
@@ -651,14 +650,14 @@ public static class Systeme
                 Detail = compatible
                     ? "Ton PC dispose du TPM 2.0 nécessaire : il est probablement compatible avec Windows 11 (mise à niveau gratuite)."
                     : "Ton PC ne semble pas avoir tous les prérequis de Windows 11 (TPM 2.0, démarrage sécurisé). Selon le cas, un réglage du BIOS suffit, ou il est temps d'envisager un nouveau PC.",
-                Action = "Demander conseil", Cible = SiteConseil });
+                Action = "Demander conseil", Cible = Liens.Aide });
         }
 
         // Batterie
         if (m.UsureBatterie is { } u && u >= 40)
             vers.Add(new Verif { Section = "À envisager", Etat = Etat.Info, Titre = "Change la batterie",
                 Detail = $"Elle a perdu {u} % de sa capacité. Une batterie neuve redonne l'autonomie d'origine, pour bien moins cher qu'un nouveau portable.",
-                Action = "Demander conseil", Cible = SiteConseil });
+                Action = "Demander conseil", Cible = Liens.Aide });
 
         // Démarrage
         if (demarrageActifs > 8)
@@ -675,7 +674,7 @@ public static class Systeme
         if (m.PanneAnnoncee || m.Disques.Any(disque => disque.sante >= 1 && disque.sante <= 2))
             vers.Insert(0, new Verif { Section = "Le plus utile pour ton PC", Etat = Etat.Probleme, Titre = "Sauvegarde tes fichiers maintenant",
                 Detail = "Un disque montre des signes de faiblesse. Copie tes photos et documents sur un disque externe ou un cloud, puis appelle-nous pour le remplacer.",
-                Action = "Demander conseil", Cible = SiteConseil });
+                Action = "Demander conseil", Cible = Liens.Aide });
 
         // Rien à signaler en critique
         if (!vers.Any(v => v.Section == "Le plus utile pour ton PC"))

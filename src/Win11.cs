@@ -12,14 +12,14 @@ public static class Win11
     {
         var m = Systeme.LireMateriel();
         var r = new List<Verif>();
-        const string s1 = "Ton PC aujourd'hui", s2 = "Les conditions de Windows 11";
+        const string sectionPC = "Ton PC aujourd'hui", sectionConditions = "Les conditions de Windows 11";
         bool dejaEleve = m.Build >= 22000;
 
         // 1) Situation actuelle
         if (!dejaEleve)
             r.Add(new Verif
             {
-                Section = s1,
+                Section = sectionPC,
                 Etat = Etat.Probleme,
                 Titre = $"Ton PC est sous {m.VersionWindows}",
                 Detail = "Windows 10 ne reçoit plus de mises à jour de sécurité. Si les conditions ci-dessous sont réunies, le passage à Windows 11 est gratuit.",
@@ -27,7 +27,7 @@ public static class Win11
                 Cible = "ms-settings:windowsupdate",
             });
         else
-            r.Add(new Verif { Section = s1, Etat = Etat.Ok, Titre = $"Tu es déjà sur {m.VersionWindows}", Detail = "Ton PC reçoit les mises à jour de sécurité de Microsoft. Rien à faire de ce côté." });
+            r.Add(new Verif { Section = sectionPC, Etat = Etat.Ok, Titre = $"Tu es déjà sur {m.VersionWindows}", Detail = "Ton PC reçoit les mises à jour de sécurité de Microsoft. Rien à faire de ce côté." });
 
         // 2) Processeur
         var proc = Systeme.Wmi("root\\cimv2", "SELECT Name, NumberOfCores, MaxClockSpeed FROM Win32_Processor").FirstOrDefault();
@@ -39,40 +39,40 @@ public static class Win11
         if (mhz > 0 && mhz < 1000) { etatCpu = Etat.Probleme; noteCpu = "Windows 11 demande au moins 1 GHz."; }
         r.Add(new Verif
         {
-            Section = s2, Etat = etatCpu,
+            Section = sectionConditions, Etat = etatCpu,
             Titre = "Processeur : " + (nom == "" ? "non identifié" : nom),
             Detail = noteCpu + (coeurs > 0 ? $" ({coeurs} cœurs)" : ""),
         });
 
         // 3) 64 bits
         r.Add(Environment.Is64BitOperatingSystem
-            ? new Verif { Section = s2, Etat = Etat.Ok, Titre = "Windows 64 bits", Detail = "Windows 11 n'existe qu'en 64 bits : c'est bon." }
-            : new Verif { Section = s2, Etat = Etat.Probleme, Titre = "Windows 32 bits", Detail = "Windows 11 n'existe qu'en 64 bits. Sur ce PC, il faudrait une réinstallation complète, si le processeur le permet." });
+            ? new Verif { Section = sectionConditions, Etat = Etat.Ok, Titre = "Windows 64 bits", Detail = "Windows 11 n'existe qu'en 64 bits : c'est bon." }
+            : new Verif { Section = sectionConditions, Etat = Etat.Probleme, Titre = "Windows 32 bits", Detail = "Windows 11 n'existe qu'en 64 bits. Sur ce PC, il faudrait une réinstallation complète, si le processeur le permet." });
 
         // 4) RAM
         double ram = m.RamTotale / (1024.0 * 1024 * 1024);
         r.Add(ram < 3.8
-            ? new Verif { Section = s2, Etat = Etat.Probleme, Titre = $"Mémoire vive : {ram:0.#} Go", Detail = "Windows 11 demande au moins 4 Go. Sur beaucoup de PC, ajouter une barrette coûte quelques dizaines d'euros." }
-            : new Verif { Section = s2, Etat = ram >= 7.5 ? Etat.Ok : Etat.Attention, Titre = $"Mémoire vive : {ram:0} Go", Detail = ram >= 7.5 ? "Au moins 4 Go demandés : c'est confortable." : "Le minimum (4 Go) est atteint, mais 8 Go rendent Windows 11 bien plus fluide." });
+            ? new Verif { Section = sectionConditions, Etat = Etat.Probleme, Titre = $"Mémoire vive : {ram:0.#} Go", Detail = "Windows 11 demande au moins 4 Go. Sur beaucoup de PC, ajouter une barrette coûte quelques dizaines d'euros." }
+            : new Verif { Section = sectionConditions, Etat = ram >= 7.5 ? Etat.Ok : Etat.Attention, Titre = $"Mémoire vive : {ram:0} Go", Detail = ram >= 7.5 ? "Au moins 4 Go demandés : c'est confortable." : "Le minimum (4 Go) est atteint, mais 8 Go rendent Windows 11 bien plus fluide." });
 
         // 5) Disque
         double dTotal = m.TotalC / 1e9, dLibre = m.LibreC / 1e9;
         if (m.TotalC > 0)
         {
             if (dTotal < 64)
-                r.Add(new Verif { Section = s2, Etat = Etat.Probleme, Titre = $"Disque système : {dTotal:0} Go", Detail = "Windows 11 demande un disque d'au moins 64 Go. Un SSD plus grand règle le problème, et accélère le PC." });
+                r.Add(new Verif { Section = sectionConditions, Etat = Etat.Probleme, Titre = $"Disque système : {dTotal:0} Go", Detail = "Windows 11 demande un disque d'au moins 64 Go. Un SSD plus grand règle le problème, et accélère le PC." });
             else if (!dejaEleve && dLibre < 30)
-                r.Add(new Verif { Section = s2, Etat = Etat.Attention, Titre = $"Espace libre sur C: : {dLibre:0} Go", Detail = "La mise à niveau a besoin d'environ 30 Go libres. Fais d'abord de la place avec le Nettoyage.", Action = "Nettoyer", Cible = "nav:PNettoyage" });
+                r.Add(new Verif { Section = sectionConditions, Etat = Etat.Attention, Titre = $"Espace libre sur C: : {dLibre:0} Go", Detail = "La mise à niveau a besoin d'environ 30 Go libres. Fais d'abord de la place avec le Nettoyage.", Action = "Nettoyer", Cible = "nav:PNettoyage" });
             else
-                r.Add(new Verif { Section = s2, Etat = Etat.Ok, Titre = $"Disque système : {dTotal:0} Go, dont {dLibre:0} Go libres", Detail = "Assez de place pour Windows 11." });
+                r.Add(new Verif { Section = sectionConditions, Etat = Etat.Ok, Titre = $"Disque système : {dTotal:0} Go, dont {dLibre:0} Go libres", Detail = "Assez de place pour Windows 11." });
         }
 
         // 6) TPM
         r.Add(m.Tpm2 == true
-            ? new Verif { Section = s2, Etat = Etat.Ok, Titre = "Puce de sécurité TPM 2.0 : présente", Detail = "Elle protège tes mots de passe et le chiffrement du disque." }
+            ? new Verif { Section = sectionConditions, Etat = Etat.Ok, Titre = "Puce de sécurité TPM 2.0 : présente", Detail = "Elle protège tes mots de passe et le chiffrement du disque." }
             : new Verif
             {
-                Section = s2, Etat = Etat.Probleme,
+                Section = sectionConditions, Etat = Etat.Probleme,
                 Titre = "Puce de sécurité TPM 2.0 : non détectée",
                 Detail = Bios + " Dans le BIOS, elle s'appelle souvent « PTT » (Intel) ou « fTPM » (AMD).",
                 Action = "Un technicien m'aide", Cible = Liens.Aide,
@@ -81,12 +81,12 @@ public static class Win11
         // 7) Démarrage sécurisé
         r.Add(m.SecureBoot switch
         {
-            true => new Verif { Section = s2, Etat = Etat.Ok, Titre = "Démarrage sécurisé : activé", Detail = "Il empêche un logiciel malveillant de se lancer avant Windows." },
-            false => new Verif { Section = s2, Etat = Etat.Attention, Titre = "Démarrage sécurisé : désactivé", Detail = "Ton PC le prend en charge : il suffit de l'activer dans le BIOS (« Secure Boot »).", Action = "Un technicien m'aide", Cible = Liens.Aide },
-            _ => new Verif { Section = s2, Etat = Etat.Attention, Titre = "Démarrage sécurisé : non disponible", Detail = "Ton PC démarre en mode ancien (« Legacy »). Une conversion est possible sans tout effacer, mais mieux vaut être guidé.", Action = "Un technicien m'aide", Cible = Liens.Aide },
+            true => new Verif { Section = sectionConditions, Etat = Etat.Ok, Titre = "Démarrage sécurisé : activé", Detail = "Il empêche un logiciel malveillant de se lancer avant Windows." },
+            false => new Verif { Section = sectionConditions, Etat = Etat.Attention, Titre = "Démarrage sécurisé : désactivé", Detail = "Ton PC le prend en charge : il suffit de l'activer dans le BIOS (« Secure Boot »).", Action = "Un technicien m'aide", Cible = Liens.Aide },
+            _ => new Verif { Section = sectionConditions, Etat = Etat.Attention, Titre = "Démarrage sécurisé : non disponible", Detail = "Ton PC démarre en mode ancien (« Legacy »). Une conversion est possible sans tout effacer, mais mieux vaut être guidé.", Action = "Un technicien m'aide", Cible = Liens.Aide },
         });
 
-        int bloquants = r.Count(v => v.Section == s2 && v.Etat == Etat.Probleme);
+        int bloquants = r.Count(v => v.Section == sectionConditions && v.Etat == Etat.Probleme);
         return (r, bloquants, dejaEleve);
     }
 
