@@ -100,9 +100,9 @@ public partial class MainWindow : Window
         AccUpsell.Visibility = licence.Inclut(Formule.Premium) ? Visibility.Collapsed : Visibility.Visible;
         (string t, string x) = licence.Formule switch
         {
-            Formule.Gratuit => ("Passe à la vitesse supérieure dès 29 €", "Optimisation en 1 clic, fichiers en double, logiciels inutilisés, traces de Windows… Paiement unique, licence à vie, sans abonnement."),
-            Formule.Essentiel => ("Protège et surveille ton PC : formule Complet, 79 €", "Antivirus et logiciels publicitaires, alertes près de l'horloge, entretien chaque semaine, mises à jour des logiciels et 1 an d'assistance. Licence à vie."),
-            _ => ("Le grand confort : formule Premium, 129 €", "Récupération de fichiers supprimés, broyeur, conseils d'amélioration et assistance prioritaire à vie. Licence à vie.")
+            Formule.Gratuit => ($"Passe à la vitesse supérieure dès {Liens.PrixEssentiel} €", "Optimisation en 1 clic, fichiers en double, logiciels inutilisés, traces de Windows… Paiement unique, licence à vie, sans abonnement."),
+            Formule.Essentiel => ($"Protège et surveille ton PC : formule Complet, {Liens.PrixComplet} €", "Antivirus et logiciels publicitaires, alertes près de l'horloge, entretien chaque semaine, mises à jour des logiciels et 1 an d'assistance. Licence à vie."),
+            _ => ($"Le grand confort : formule Premium, {Liens.PrixPremium} €", "Récupération de fichiers supprimés, broyeur, conseils d'amélioration et assistance prioritaire à vie. Licence à vie.")
         };
         AccUpsellTitre.Text = t;
         AccUpsellTexte.Text = x;

@@ -14,11 +14,11 @@ public static class Versions
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("TalteLin/" + Actuelle.ToString(3));
-            using var json = JsonDocument.Parse(await http.GetStringAsync("https://editeur.example/version.json"));
+            using var json = JsonDocument.Parse(await http.GetStringAsync(Liens.Site + "/version.json"));
             var doc = json.RootElement;
             var v = Version.Parse(doc.GetProperty("version").GetString()!);
-            string url = doc.TryGetProperty("url", out var u) ? u.GetString()! : "https://editeur.example/telecharger.html";
-            if (!url.StartsWith("https://editeur.example/")) url = "https://editeur.example/telecharger.html"; // pas de lien étranger
+            string url = doc.TryGetProperty("url", out var u) ? u.GetString()! : Liens.Site + "/telecharger.html";
+            if (!url.StartsWith(Liens.Site + "/")) url = Liens.Site + "/telecharger.html"; // pas de lien étranger
             return new Info(v, url, doc.TryGetProperty("notes", out var n) ? n.GetString()! : "");
         }
         catch { return null; }   // pas de réseau ou fichier absent : on se tait
