@@ -185,8 +185,7 @@ public partial class MainWindow : Window
     private async void ChargerInfos()
     {
         InfosStatus.Text = "Lecture du matériel…";
-        List<CarteInfo> cartes = await Task.Run(InfosPC.Lire);
-        infos = cartes;
+        infos = await Task.Run(InfosPC.Lire);
         InfosListe.ItemsSource = infos;
         InfosStatus.Text = $"Fiche du {DateTime.Now:dd/MM/yyyy à HH:mm}";
         if (Journal.Nombre(Journal.Lire(), TypeGain.Infos) == 0) Journal.Ajouter(TypeGain.Infos, 1, 0);

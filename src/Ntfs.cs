@@ -34,7 +34,7 @@ public sealed class Ntfs : IDisposable
         tableau = GC.AllocateUninitializedArray<byte>(taille + 4096, pinned: true);
         long deb = System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement(tableau, 0).ToInt64();
         long decale = (4096 - deb % 4096) % 4096;
-        return ((Memory<byte>)tableau).Slice((int)decale, taille);
+        return tableau.AsMemory((int)decale, taille);
     }
 
     public void Lire(long position, Span<byte> dest)

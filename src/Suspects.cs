@@ -97,15 +97,15 @@ public static class AntiPub
     }
 
     /// <summary>Pourquoi une commande est suspecte, ou null ; donne aussi le programme qu'elle lance.</summary>
-    private static string Analyser(string commande, out string? fichier)
+    private static string? Analyser(string commande, out string? fichier)
     {
         fichier = Fichier(commande);
         return Script.IsMatch(commande) ? "lance un script caché (PowerShell, VBS ou HTA)"
-            : fichier is null ? null!
-            : DossierSuspect(fichier)!;
+            : fichier is null ? null
+            : DossierSuspect(fichier);
     }
 
-    private static string Fichier(string commande)
+    private static string? Fichier(string commande)
     {
         foreach (Match m in Regex.Matches(Environment.ExpandEnvironmentVariables(commande),
             @"""([^""]+)""|([A-Za-z]:\\[^\s""]+)"))
@@ -113,7 +113,7 @@ public static class AntiPub
             string p = (m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).Trim().TrimEnd(',');
             if (!p.StartsWith(Windows, StringComparison.OrdinalIgnoreCase) && File.Exists(p)) return p;
         }
-        return null!;
+        return null;
     }
 
     public static List<Suspect> Chercher()
@@ -138,7 +138,7 @@ public static class AntiPub
                     foreach (string valeur in key.GetValueNames().Where(n => !string.IsNullOrEmpty(n)))
                     {
                         string commande = key.GetValue(valeur)?.ToString() ?? "";
-                        string raison = Analyser(commande, out string? fichier);
+                        string? raison = Analyser(commande, out string? fichier);
                         if (raison is null) continue;
                         liste.Add(new Suspect { Genre = Genre.Demarrage, Type = "Démarrage", Nom = valeur, Detail = commande, Raison = raison,
                             Ruche = nom, Cle = cle, Valeur = valeur, Donnee = commande, Fichier = fichier });
@@ -156,15 +156,12 @@ public static class AntiPub
             foreach (string f in Directory.EnumerateFiles(dossier))
             {
                 string cible = Cible(f);
-                string raison = Analyser(cible, out string? fichier);
+                string? raison = Analyser(cible, out string? fichier);
                 if (raison is null && Regex.IsMatch(f, @"(?i)\.(vbs|js|jse|hta|bat|cmd|ps1)$"))
                     (raison, fichier) = ("script lancé au démarrage", f);
                 if (raison is not null)
-                {
-                    var s = new Suspect { Genre = Genre.DossierDemarrage, Type = "Dossier Démarrage", Nom = Path.GetFileName(f),
-                        Detail = cible, Raison = raison, Lien = f, Fichier = fichier == f ? null : fichier };
-                    liste.Add(s);
-                }
+                    liste.Add(new Suspect { Genre = Genre.DossierDemarrage, Type = "Dossier Démarrage", Nom = Path.GetFileName(f),
+                        Detail = cible, Raison = raison, Lien = f, Fichier = fichier == f ? null : fichier });
             }
         }
 
@@ -183,11 +180,11 @@ public static class AntiPub
                     {
                         string cmd = action.Elements().FirstOrDefault(e => e.Name.LocalName == "Command")?.Value ?? "";
                         string arg = action.Elements().FirstOrDefault(e => e.Name.LocalName == "Arguments")?.Value ?? "";
-                        string value = (("\"" + cmd.Trim().Trim('"') + "\" " + arg).Trim());
-                        string raison = Analyser(value, out string? fichier);
+                        string value = ("\"" + cmd.Trim().Trim('"') + "\" " + arg).Trim();
+                        string? raison = Analyser(value, out string? fichier);
                         if (raison is null) continue;
                         liste.Add(new Suspect { Genre = Genre.Tache, Type = "Tâche planifiée", Nom = chemin.TrimStart('\\'),
-                            Detail = (value).Trim(), Raison = raison, Tache = chemin, Fichier = fichier });
+                            Detail = value, Raison = raison, Tache = chemin, Fichier = fichier });
                         break;
                     }
                 }

@@ -25,13 +25,13 @@ public static class Winget
     /// <summary>null si winget est introuvable.</summary>
     public static async Task<List<MajLogiciel>?> Lister()
     {
-        (int, string) resultat;
+        string sortie;
         try
         {
-            resultat = await Cmd.Lancer("winget", $"upgrade {Communs}");
+            sortie = (await Cmd.Lancer("winget", $"upgrade {Communs}")).outStd;
         }
         catch { return null; }
-        return Analyser(resultat.Item2);
+        return Analyser(sortie);
     }
 
     /// <summary>Met à jour un logiciel. Code 0 si tout s'est bien passé.</summary>
