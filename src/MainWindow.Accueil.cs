@@ -28,7 +28,7 @@ public partial class MainWindow : Window
         AfficherEntretien();
     }
 
-    // ===== ÉCRANS SUPPLÉMENTAIRES (fonctionnalités avancées) =====
+    // ===== MISE EN ROUTE ET ANIMATIONS =====
 
     private void InitialiserPlus()
     {
@@ -93,7 +93,7 @@ public partial class MainWindow : Window
         AccGains.Text = gains > 0 ? CleanItem.Fmt(gains) + " libérés jusqu'ici, et des badges à débloquer." : "Ce que TalteLin a fait pour toi, et tes badges.";
     }
 
-    // ===== UPSELL MODULAIRE (accueil) =====
+    // ===== UPSELL (accueil) =====
 
     private void AfficherUpsellAccueil()
     {
