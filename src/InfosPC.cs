@@ -72,15 +72,15 @@ public static class InfosPC
         }
 
         int charges = Memoire.Etat().PctOccupe;
-        double ramo = m.RamTotale / 1073741824.0;
+        double ramGo = m.RamTotale / 1073741824.0;
         var ram = new CarteInfo { Titre = "Mémoire vive (RAM)", Glyphe = "\uE964", Resume = m.RamTotale > 0 ? Go(m.RamTotale) + (m.RamType != "" ? " " + m.RamType : "") : "?",
             Explication = "Le plan de travail du PC : il y pose tout ce qui est ouvert. Plus il est grand, plus tu peux ouvrir d'onglets et de logiciels sans ralentir. Elle se vide à chaque arrêt." };
         ram.Ajouter("Utilisée en ce moment", charges >= 0 ? $"{charges} %" : "");
         ram.Ajouter("Vitesse", m.RamVitesse);
         ram.Ajouter("Barrettes", m.Emplacements > 0 ? $"{m.Barrettes} sur {m.Emplacements} emplacements" : m.Barrettes > 0 ? $"{m.Barrettes}" : "");
         ram.Ajouter("Maximum accepté par la carte mère", m.RamMax > m.RamTotale ? Go(m.RamMax) : "");
-        ram.Verdict = ramo >= 15 ? "Confortable" : ramo >= 7.5 ? "Suffisant pour un usage courant" : ramo > 0 ? "Un peu juste pour Windows 11" : "";
-        ram.Couleur = ramo >= 7.5 ? Vert : ramo > 0 ? Orange : Vert;
+        ram.Verdict = ramGo >= 15 ? "Confortable" : ramGo >= 7.5 ? "Suffisant pour un usage courant" : ramGo > 0 ? "Un peu juste pour Windows 11" : "";
+        ram.Couleur = ramGo >= 7.5 ? Vert : ramGo > 0 ? Orange : Vert;
         cartes.Add(ram);
 
         foreach (var d in m.Disques)
@@ -119,18 +119,18 @@ public static class InfosPC
         }
 
         var os = Systeme.Wmi(@"root\cimv2", "SELECT InstallDate, OSArchitecture FROM Win32_OperatingSystem").FirstOrDefault();
-        var dep = new CarteInfo { Titre = "Windows", Glyphe = "\uE770", Resume = m.VersionWindows,
+        var windows = new CarteInfo { Titre = "Windows", Glyphe = "\uE770", Resume = m.VersionWindows,
             Explication = "Le système qui fait tourner tout le reste. Ses mises à jour de sécurité bouchent les failles utilisées par les pirates : un Windows qui n'en reçoit plus devient risqué." };
-        dep.Ajouter("Numéro de version", m.Build > 0 ? m.Build.ToString() : "");
-        try { if (os?["InstallDate"] is string id) dep.Ajouter("Installé le", ManagementDateTimeConverter.ToDateTime(id).ToString("dd/MM/yyyy")); } catch { }
-        dep.Ajouter("Architecture", os?["OSArchitecture"]?.ToString());
-        if (m.DemarreLe is DateTime dt) { var up = DateTime.Now - dt; dep.Ajouter("Allumé depuis", up.TotalDays >= 1 ? $"{(int)up.TotalDays} j {up.Hours} h" : $"{up.Hours} h {up.Minutes} min"); }
-        dep.Ajouter("Puce de sécurité TPM 2.0", m.Tpm2 == true ? "Oui" : m.Tpm2 == false ? "Non" : "");
-        dep.Ajouter("Démarrage sécurisé", m.SecureBoot == true ? "Activé" : m.SecureBoot == false ? "Désactivé" : "");
+        windows.Ajouter("Numéro de version", m.Build > 0 ? m.Build.ToString() : "");
+        try { if (os?["InstallDate"] is string id) windows.Ajouter("Installé le", ManagementDateTimeConverter.ToDateTime(id).ToString("dd/MM/yyyy")); } catch { }
+        windows.Ajouter("Architecture", os?["OSArchitecture"]?.ToString());
+        if (m.DemarreLe is DateTime dt) { var up = DateTime.Now - dt; windows.Ajouter("Allumé depuis", up.TotalDays >= 1 ? $"{(int)up.TotalDays} j {up.Hours} h" : $"{up.Hours} h {up.Minutes} min"); }
+        windows.Ajouter("Puce de sécurité TPM 2.0", m.Tpm2 == true ? "Oui" : m.Tpm2 == false ? "Non" : "");
+        windows.Ajouter("Démarrage sécurisé", m.SecureBoot == true ? "Activé" : m.SecureBoot == false ? "Désactivé" : "");
         bool vieux = m.Build > 0 && m.Build < 22000;   // moins de 22000 = Windows 10
-        dep.Verdict = vieux ? "Windows 10 ne reçoit plus de mises à jour gratuites depuis le 14 octobre 2025" : (m.DemarreLe is DateTime up2 && (DateTime.Now - up2).TotalDays > 7 ? "Pense à redémarrer : ça termine les mises à jour" : "À jour et soutenu par Microsoft");
-        dep.Couleur = vieux ? Orange : (m.DemarreLe is DateTime up3 && (DateTime.Now - up3).TotalDays > 7 ? Bleu : Vert);
-        cartes.Add(dep);
+        windows.Verdict = vieux ? "Windows 10 ne reçoit plus de mises à jour gratuites depuis le 14 octobre 2025" : (m.DemarreLe is DateTime up2 && (DateTime.Now - up2).TotalDays > 7 ? "Pense à redémarrer : ça termine les mises à jour" : "À jour et soutenu par Microsoft");
+        windows.Couleur = vieux ? Orange : (m.DemarreLe is DateTime up3 && (DateTime.Now - up3).TotalDays > 7 ? Bleu : Vert);
+        cartes.Add(windows);
 
         var ord = Systeme.Wmi(@"root\cimv2", "SELECT Manufacturer, Model FROM Win32_ComputerSystem").FirstOrDefault();
         var cm = Systeme.Wmi(@"root\cimv2", "SELECT Manufacturer, Product FROM Win32_BaseBoard").FirstOrDefault();

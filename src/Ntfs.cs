@@ -175,7 +175,7 @@ public sealed class Ntfs : IDisposable
         int att = off + BinaryPrimitives.ReadUInt16LittleEndian(b.AsSpan(off + 20));
         int fin2 = off + TailleEnreg;
         int sp = -1;
-        bool reg = false;
+        bool donneesVues = false;
         while (att + 16 <= fin2)
         {
             uint typ = BinaryPrimitives.ReadUInt32LittleEndian(b.AsSpan(att));
@@ -196,9 +196,9 @@ public sealed class Ntfs : IDisposable
                 }
             }
             else if (typ == 0x20) r.Incomplet = true;   // liste d'attributs hors de l'enregistrement : on ne la suit pas
-            else if (typ == 0x80 && nomL == 0 && !reg)  // flux des données (sans nom)
+            else if (typ == 0x80 && nomL == 0 && !donneesVues)  // flux des données (sans nom)
             {
-                reg = true;
+                donneesVues = true;
                 if (!nonRes)                            // résident : données dans l'enregistrement
                 {
                     int lg = BinaryPrimitives.ReadInt32LittleEndian(b.AsSpan(att + 16));
@@ -217,7 +217,7 @@ public sealed class Ntfs : IDisposable
         }
         // Donnée résidente (MFT) : le fichier est complet même sans liste de morceaux.
         if (r.Resident != null && r.Morceaux == null) r.Incomplet = false;
-        else if (!reg && !r.Dossier) r.Incomplet = true;
+        else if (!donneesVues && !r.Dossier) r.Incomplet = true;
         return r;
     }
 
